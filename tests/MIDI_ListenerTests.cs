@@ -31,7 +31,7 @@ namespace MIDI_Listener.Tests
             Directory.Delete(_dir, true);
         }
 
-        /// <summary>Makes one device a name, from its file's lines "ms status data1 data2".</summary>
+        /// <summary>Makes one device for each "name|line|line…", its file holding lines "ms status data1 data2".</summary>
         private void Devices(params string[] namesAndLines)
         {
             var paths = namesAndLines.Select(device => device.Split('|')).Select(device =>
