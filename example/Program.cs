@@ -11,7 +11,8 @@ namespace MIDI_Listener.Example
     /// Plays the host's part: shows the library and the component, puts one MIDI_Listener on a
     /// document, then for each input line "&lt;device&gt; &lt;channel&gt; &lt;listen&gt; &lt;rate&gt; &lt;ms&gt;" sets
     /// the four inputs as a user would on the canvas, solves, and runs the scheduled solutions for
-    /// ms milliseconds, printing the outputs after every solution.
+    /// ms milliseconds, printing the outputs and warnings after every solution. At the end of the
+    /// input it closes the document.
     /// </summary>
     public static class Program
     {
@@ -40,12 +41,15 @@ namespace MIDI_Listener.Example
                 component.ExpireSolution(true);
                 doc.RunScheduled(int.Parse(words[4]));
             }
+            doc.Close();
         }
 
         private static void Print(GH_Component component, long ms)
         {
             Console.WriteLine($"-- solution at {ms} ms");
             Console.WriteLine(component.Outputs[0].Value);
+            foreach (var warning in component.RuntimeMessages(GH_RuntimeMessageLevel.Warning))
+                Console.WriteLine("Warning: " + warning);
             foreach (var output in component.Outputs.Skip(1))
             {
                 var items = ((GH_Structure<GH_Integer>)output.Value).Branches["{0}"];

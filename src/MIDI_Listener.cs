@@ -88,9 +88,9 @@ namespace MIDI_Listener
 
             // Clamp channel to [0,16]: 0 = all, 1–16 = specific channel
             channelIn = Math.Max(0, Math.Min(16, channelIn));
-            // cooldown must be non-negative
-            if (cooldown < 0)
-                cooldown = 0;
+            // cooldown must be at least 1 ms, so a rate of 0 outputs as often as the host allows
+            if (cooldown < 1)
+                cooldown = 1;
 
 
             _cooldownMs = cooldown;
@@ -157,10 +157,11 @@ namespace MIDI_Listener
                         CloseMidiIn();
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // If this fails (e.g. MIDI route not found), ensure no MIDI in
+                    // If this fails (e.g. MIDI route not found), ensure no MIDI in and say why
                     CloseMidiIn();
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "MIDI error: " + ex.Message);
                 }
             }
 
@@ -233,10 +234,12 @@ namespace MIDI_Listener
                 }
             }
 
+            // The document solves right after its scheduled callbacks, so marking the component is
+            // enough; a recompute here would start a solution inside that one.
             if (changed)
-                ExpireSolution(recompute: true);
+                ExpireSolution(recompute: false);
 
-            // A rate of 0 or a stop ends the chain and clears the flag, letting a later solution
+            // A stop ends the chain and clears the flag, letting a later solution
             // start a fresh one.
             if (_runMidi && _cooldownMs > 0)
                 doc?.ScheduleSolution(_cooldownMs, TimerCallback);
@@ -372,6 +375,22 @@ namespace MIDI_Listener
                 _velocityDirty = true;
             }
 
+        }
+
+        /// <summary>
+        /// Deleting the component, or closing its document, lets the device go to other programs.
+        /// </summary>
+        public override void RemovedFromDocument(GH_Document document)
+        {
+            CloseMidiIn();
+            base.RemovedFromDocument(document);
+        }
+
+        public override void DocumentContextChanged(GH_Document document, GH_DocumentContext context)
+        {
+            if (context == GH_DocumentContext.Close)
+                CloseMidiIn();
+            base.DocumentContextChanged(document, context);
         }
 
         public override GH_Exposure Exposure => GH_Exposure.quinary;

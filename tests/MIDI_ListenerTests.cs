@@ -144,6 +144,22 @@ namespace MIDI_Listener.Tests
             Solve(0, 0, false, 20, 800);
             Solve(0, 0, false, 20);
             Assert.All(Tree(1), value => Assert.Equal(0, value));
+
+            // Deleted from its document, or the document closed, a listener lets its device go.
+            foreach (var close in new[] { false, true })
+            {
+                var doc = new GH_Document();
+                var other = new MIDI_Listener();
+                doc.AddObject(other);
+                other.ExpireSolution(true);
+                if (close)
+                    doc.Close();
+                else
+                    doc.RemoveObject(other);
+                Solve(0, 0, true, 20, 300);
+                Assert.Equal(1, Tree(1)[1]);
+                Solve(0, 0, false, 20);
+            }
         }
 
         [Fact]
@@ -151,14 +167,13 @@ namespace MIDI_Listener.Tests
         {
             Devices("Keys|" + string.Join("|", Enumerable.Range(0, 30).Select(i => $"{100 + i * 10} B0 01 {i:X2}")));
             Solve(0, 0, true, 0, 500);
-            Assert.Equal(1, _solutions);
-            Solve(0, 0, true, 0);
             Assert.Equal(29, Tree(1)[1]);
 
-            Solve(1, 0, true, 0);
+            Solve(1, 0, true, 0, 100);
+            _solutions = 0;
             Solve(0, 0, true, 150, 1000);
             Assert.Equal(29, Tree(1)[1]);
-            Assert.InRange(_solutions, 5, 8);
+            Assert.InRange(_solutions, 2, 5);
         }
     }
 }

@@ -21,6 +21,10 @@ namespace Grasshopper.Kernel
 
     public enum GH_Exposure { quinary = 32 }
 
+    public enum GH_RuntimeMessageLevel { Warning }
+
+    public enum GH_DocumentContext { Close }
+
     public delegate void GH_ScheduleDelegate(GH_Document doc);
 
     public abstract class GH_AssemblyInfo
@@ -86,6 +90,7 @@ namespace Grasshopper.Kernel
     public abstract class GH_Component : IGH_DataAccess
     {
         private bool _expired = true;
+        private readonly List<KeyValuePair<GH_RuntimeMessageLevel, string>> _messages = new List<KeyValuePair<GH_RuntimeMessageLevel, string>>();
 
         protected GH_Component(string name, string nickname, string description, string category, string subCategory)
         {
@@ -123,7 +128,25 @@ namespace Grasshopper.Kernel
 
         public GH_Document OnPingDocument() => Document;
 
-        /// <summary>Marks the component for the next solution; with recompute, that solution runs now.</summary>
+        public virtual void RemovedFromDocument(GH_Document document)
+        {
+        }
+
+        public virtual void DocumentContextChanged(GH_Document document, GH_DocumentContext context)
+        {
+        }
+
+        /// <summary>Kept until the component's next solution starts.</summary>
+        public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text)
+            => _messages.Add(new KeyValuePair<GH_RuntimeMessageLevel, string>(level, text));
+
+        public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level)
+            => _messages.FindAll(message => message.Key == level).ConvertAll(message => message.Value);
+
+        /// <summary>
+        /// Marks the component for the next solution; with recompute, that solution runs now, which
+        /// the document refuses while it is solving.
+        /// </summary>
         public void ExpireSolution(bool recompute)
         {
             _expired = true;
@@ -136,6 +159,7 @@ namespace Grasshopper.Kernel
             if (!_expired)
                 return false;
             _expired = false;
+            _messages.Clear();
             SolveInstance(this);
             AfterSolveInstance();
             return true;
@@ -163,6 +187,7 @@ namespace Grasshopper.Kernel
         private readonly List<GH_Component> _objects = new List<GH_Component>();
         private readonly List<GH_ScheduleDelegate> _callbacks = new List<GH_ScheduleDelegate>();
         private DateTime _due = DateTime.MaxValue;
+        private bool _solving;
 
         /// <summary>Raised after each solution that solved at least one component.</summary>
         public event EventHandler SolutionEnd;
@@ -173,12 +198,42 @@ namespace Grasshopper.Kernel
             obj.Document = this;
         }
 
-        /// <summary>Solves every expired component: SolveInstance, then AfterSolveInstance.</summary>
-        public void NewSolution()
+        /// <summary>Host side: the user deletes the component.</summary>
+        public void RemoveObject(GH_Component obj)
         {
-            bool solved = false;
+            _objects.Remove(obj);
+            obj.Document = null;
+            obj.RemovedFromDocument(this);
+        }
+
+        /// <summary>Host side: the user closes the document.</summary>
+        public void Close()
+        {
             foreach (var obj in _objects.ToArray())
-                solved |= obj.SolveIfExpired();
+                obj.DocumentContextChanged(this, GH_DocumentContext.Close);
+        }
+
+        /// <summary>Solves every expired component: SolveInstance, then AfterSolveInstance.</summary>
+        public void NewSolution() => Solve(new GH_ScheduleDelegate[0]);
+
+        /// <summary>Runs the callbacks, then solves; no new solution may start until this one ends.</summary>
+        private void Solve(GH_ScheduleDelegate[] callbacks)
+        {
+            if (_solving)
+                throw new InvalidOperationException("A new solution was asked for while one is running.");
+            bool solved = false;
+            _solving = true;
+            try
+            {
+                foreach (var callback in callbacks)
+                    callback(this);
+                foreach (var obj in _objects.ToArray())
+                    solved |= obj.SolveIfExpired();
+            }
+            finally
+            {
+                _solving = false;
+            }
             if (solved)
                 SolutionEnd?.Invoke(this, EventArgs.Empty);
         }
@@ -197,7 +252,7 @@ namespace Grasshopper.Kernel
 
         /// <summary>
         /// Host side: for the next ms milliseconds, runs each scheduled solution when it falls due, on
-        /// the calling thread as on the canvas: its callbacks, then the solution.
+        /// the calling thread as on the canvas: its callbacks, as the solution starts, then the solution.
         /// </summary>
         public void RunScheduled(int ms)
         {
@@ -210,9 +265,7 @@ namespace Grasshopper.Kernel
                 var callbacks = _callbacks.ToArray();
                 _callbacks.Clear();
                 _due = DateTime.MaxValue;
-                foreach (var callback in callbacks)
-                    callback(this);
-                NewSolution();
+                Solve(callbacks);
             }
             var rest = end - DateTime.UtcNow;
             if (rest > TimeSpan.Zero)

@@ -3,7 +3,8 @@
  * MIDI_IN_DEVICES, separated by ':'; a device's product name is its file's name. After midiInStart a
  * thread reads the file, one message a line, "<ms> <status> <data1> [<data2>]" (ms in decimal since
  * the start, bytes in hex), and hands each to the callback at its time, as a driver does on its own
- * thread. Stop and close end that thread before they return. */
+ * thread. Stop and close end that thread before they return. As with most drivers, a device opens
+ * once at a time: a second open before the close is refused. */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -13,6 +14,7 @@
 
 #define MMSYSERR_NOERROR 0
 #define MMSYSERR_BADDEVICEID 2
+#define MMSYSERR_ALLOCATED 4
 #define MMSYSERR_INVALHANDLE 5
 #define MIM_DATA 0x3C3
 
@@ -26,6 +28,7 @@ typedef struct {
 } midi_in_caps;
 
 typedef struct {
+    uintptr_t id;
     FILE *file;
     midi_callback callback;
     uintptr_t instance;
@@ -34,6 +37,8 @@ typedef struct {
     pthread_cond_t wake;
     int running;
 } device;
+
+static char open_ids[256]; /* set while device id is open; ids beyond it are not tracked */
 
 /* Copies the path of device id into path; returns 0 when there is no such device. */
 static int device_path(uintptr_t id, char *path, size_t size)
@@ -76,7 +81,12 @@ int midiInOpen(device **handle, uintptr_t id, midi_callback callback, uintptr_t 
     FILE *file = device_path(id, path, sizeof path) ? fopen(path, "r") : NULL;
     if (!file)
         return MMSYSERR_BADDEVICEID;
+    if (id < sizeof open_ids && __atomic_exchange_n(&open_ids[id], 1, __ATOMIC_SEQ_CST)) {
+        fclose(file);
+        return MMSYSERR_ALLOCATED;
+    }
     device *dev = calloc(1, sizeof *dev);
+    dev->id = id;
     dev->file = file;
     dev->callback = callback;
     dev->instance = instance;
@@ -144,6 +154,8 @@ int midiInClose(device *dev)
     if (midiInStop(dev))
         return MMSYSERR_INVALHANDLE;
     fclose(dev->file);
+    if (dev->id < sizeof open_ids)
+        __atomic_store_n(&open_ids[dev->id], 0, __ATOMIC_SEQ_CST);
     pthread_cond_destroy(&dev->wake);
     pthread_mutex_destroy(&dev->lock);
     free(dev);
