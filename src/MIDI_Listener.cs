@@ -200,7 +200,7 @@ namespace MIDI_Listener
 
             // Only one timer chain may exist: _timerScheduled stays true until the callback stops
             // rescheduling, so repeated solutions do not stack extra timers.
-            if (_runMidi && _cooldownMs > 0 && !_timerScheduled)
+            if (_runMidi && !_timerScheduled)
             {
                 _timerScheduled = true;
 
@@ -239,9 +239,8 @@ namespace MIDI_Listener
             if (changed)
                 ExpireSolution(recompute: false);
 
-            // A stop ends the chain and clears the flag, letting a later solution
-            // start a fresh one.
-            if (_runMidi && _cooldownMs > 0)
+            // A stop ends the chain and clears the flag, letting a later solution start a fresh one.
+            if (_runMidi)
                 doc?.ScheduleSolution(_cooldownMs, TimerCallback);
             else
                 _timerScheduled = false;
